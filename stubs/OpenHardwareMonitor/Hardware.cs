@@ -1,8 +1,9 @@
 // Stand-in for the OpenHardwareMonitor library, which no registry serves here: only the members
 // BeldaNor calls. Each Update reads this Linux machine's sensors afresh: temperatures from
-// /sys/class/hwmon and /sys/class/thermal, CPU load from /proc/stat, clocks from /proc/cpuinfo,
-// CPU power from /sys/class/powercap, memory from /proc/meminfo, drive space from DriveInfo and
-// GPUs from /sys/class/drm. A sensor this machine does not have is left out.
+// /sys/class/hwmon (on the mainboard's Super I/O sub-hardware) and /sys/class/thermal, CPU load
+// from /proc/stat, clocks from /proc/cpuinfo, CPU power from /sys/class/powercap, memory from
+// /proc/meminfo, drive space from DriveInfo and GPUs from /sys/class/drm.
+// A sensor this machine does not have is left out.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -32,6 +33,7 @@ namespace OpenHardwareMonitor.Hardware
         string Name { get; }
         HardwareType HardwareType { get; }
         ISensor[] Sensors { get; }
+        IHardware[] SubHardware { get; }
         void Update();
     }
 
@@ -60,6 +62,7 @@ namespace OpenHardwareMonitor.Hardware
         public string Name { get; }
         public HardwareType HardwareType { get; }
         public ISensor[] Sensors => current.ToArray();
+        public IHardware[] SubHardware { get; set; } = new IHardware[0];
 
         public void Update()
         {
@@ -101,7 +104,8 @@ namespace OpenHardwareMonitor.Hardware
             if (MainboardEnabled)
             {
                 string name = Text("/sys/class/dmi/id/board_name") ?? "Mainboard";
-                found.Add(new Hardware(name, HardwareType.Mainboard, board => Temperatures(board, "/sys/class/hwmon")));
+                Hardware superIO = new Hardware("Super I/O", HardwareType.SuperIO, chip => Temperatures(chip, "/sys/class/hwmon"));
+                found.Add(new Hardware(name, HardwareType.Mainboard, board => { }) { SubHardware = new IHardware[] { superIO } });
             }
             if (CPUEnabled)
             {

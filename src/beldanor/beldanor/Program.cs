@@ -87,7 +87,7 @@ namespace BeldaNor
                     hardwareMetricDict["Type"] = hw.HardwareType.ToString();
                     sensorMetrics.Clear();
 
-                    foreach (ISensor sensor in hw.Sensors)
+                    foreach (ISensor sensor in AllSensors(hw))
                     {
                         if(sensor.SensorType.ToString() == snsrType)
                             {
@@ -136,7 +136,7 @@ namespace BeldaNor
                     hardwareMetricDict["Type"] = hw.HardwareType.ToString();
                     sensorMetrics.Clear();
 
-                    foreach (ISensor sensor in hw.Sensors)
+                    foreach (ISensor sensor in AllSensors(hw))
                     {
                         sensorMetricDict["Name"] = sensor.Name;
                         sensorMetricDict["Type"] = sensor.SensorType.ToString();
@@ -180,7 +180,7 @@ namespace BeldaNor
                 hardwareMetricDict["Type"] = hw.HardwareType.ToString();
                 sensorMetrics.Clear();
 
-                foreach (ISensor sensor in hw.Sensors)
+                foreach (ISensor sensor in AllSensors(hw))
                 {
                     if(snsrTypes.Contains(sensor.SensorType.ToString()))
                     {
@@ -196,6 +196,17 @@ namespace BeldaNor
                 hardwareMetrics.Add(new Dictionary<string,object>(hardwareMetricDict));
             }
             return hardwareMetrics;
+        }
+
+        private static List<ISensor> AllSensors(IHardware hw)
+        {
+            List<ISensor> sensors = new List<ISensor>(hw.Sensors);
+            foreach (IHardware subHardware in hw.SubHardware)
+            {
+                subHardware.Update();
+                sensors.AddRange(AllSensors(subHardware));
+            }
+            return sensors;
         }
     }
 }
