@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using OpenHardwareMonitor;
 using OpenHardwareMonitor.Hardware;
 
 namespace BeldaNor
