@@ -15,7 +15,7 @@ namespace BeldaNor
             List<string> hwTypes = new List<string>{"Mainboard", "CPU", "GpuNvidia", "GpuAti", "RAM", "HDD"};
             List<string> snsrTypes = new List<string>{"Temperature", "Load", "Clock", "Power"};
 
-            string logDir = $@"C:\bin\lanrino\log\";
+            string logDir = @"C:\bin\lanrino\log\";
             if(!Directory.Exists(logDir))
             {
                 Directory.CreateDirectory(logDir);
